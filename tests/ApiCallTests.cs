@@ -71,6 +71,7 @@ public class ApiCallTests : IDisposable
 
     static ApiParam Param() => new ApiParam { { "user", "张 三" }, { "pwd", "a&b=c" } };
     const string Form = "user=%E5%BC%A0%20%E4%B8%89&pwd=a%26b%3Dc";
+    const string TokenErr = "{\"code\":2003,\"msg\":\"token\",\"data\":\"\"}";
     const string Ok = "{\"code\":200,\"msg\":\"ok\",\"data\":{\"n\":1}}";
 
     [Theory]
@@ -100,13 +101,13 @@ public class ApiCallTests : IDisposable
     [Fact]
     public void TokenErrorRunsTheHandlerAndPostsAgain()
     {
-        Script("{\"code\":2003,\"msg\":\"token\",\"data\":\"\"}", "{\"code\":2003,\"msg\":\"token\",\"data\":\"\"}", Ok);
+        Script(TokenErr, TokenErr, Ok);
         Assert.Equal(200, (int)Make().PostParam("login", Param())["code"]);
         Assert.Equal(2, tokenErrs);
         Assert.Equal(3, got.Count);
         Assert.All(got, g => Assert.Equal(Form, g.body));
 
-        Script("{\"code\":2003,\"msg\":\"token\",\"data\":\"\"}");
+        Script(TokenErr);
         var e = Assert.Throws<Exception>(() => Make(tokenErr: () => throw new InvalidOperationException()).PostParam("login", Param()));
         Assert.Equal("Token刷新错误！", e.Message);
         Assert.Equal(4, got.Count);
@@ -145,7 +146,7 @@ public class ApiCallTests : IDisposable
     [Fact]
     public void QuerySendsTheValuesAndReturnsAnyCode()
     {
-        Script("{\"code\":2003,\"msg\":\"token\",\"data\":\"\"}");
+        Script(TokenErr);
         Assert.Equal(2003, (int)Make().Query("historyPlan", Param())["code"]);
         Assert.Equal(("GET", "/historyPlan?" + Form), (got[0].method, got[0].url));
         Assert.Equal(0, tokenErrs);
