@@ -205,8 +205,10 @@ namespace SolneRo
             {
                 response = request.GetResponse();//服务器没有发送数据时获取会发生错误，服务器无法连接
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                (e as WebException)?.Response?.Dispose();
+                streamWriter.Dispose();
                 throw new KnownApiException("服务器访问失败，请检查网络链接！");
             }
             //获取响应数据流

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using SolneRo;
@@ -161,5 +164,12 @@ public class ApiCallTests : IDisposable
     {
         var e = Assert.Throws<KnownApiException>(() => Make($"127.0.0.1:{FreePort()}").PostParam("login", Param()));
         Assert.Equal("服务器访问失败，请检查网络链接！", e.Message);
+
+        // An error status is a network failure too, and the client lets its connection go.
+        replies.Enqueue((500, Ok));
+        e = Assert.Throws<KnownApiException>(() => Make().PostParam("login", Param()));
+        Assert.Equal("服务器访问失败，请检查网络链接！", e.Message);
+        Assert.True(SpinWait.SpinUntil(() => !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+            .Any(c => c.RemoteEndPoint.Port == port && (c.State == TcpState.Established || c.State == TcpState.CloseWait)), 2000));
     }
 }
