@@ -50,7 +50,7 @@ namespace SolneRo
         /// <summary>
         /// Timeout in milliseconds, 20000 = 20 seconds.
         /// </summary>
-        private int time = 20000;//服务器连接等待时间。
+        private int timeout = 20000;//服务器连接等待时间。
 
         public ApiCall(string serverUrl, Action TokenErrHandle, Action userDueHandle, Func<bool> checkTokenForOldToken)
         {
@@ -183,7 +183,7 @@ namespace SolneRo
             // Length is counted in UTF-8 bytes, not characters, so non-ASCII form values still
             // match the body size.
             request.ContentLength = Encoding.UTF8.GetBytes(postData).Length;//表示向服务器发送数据的长度
-            request.Timeout = time;//设置服务器等待时间
+            request.Timeout = timeout;//设置服务器等待时间
             //向服务器的Post请求发送数据
             Stream requestStream;
             try
