@@ -214,7 +214,7 @@ namespace SolneRo
             //获取响应数据流
             Stream responseStream = response.GetResponseStream();
             StreamReader streamReader = new StreamReader(responseStream, Encoding.UTF8);
-            String responseString = streamReader.ReadToEnd().ToString();
+            String responseString = streamReader.ReadToEnd();
 
             streamWriter.Dispose();
             streamWriter.Close();
@@ -235,7 +235,7 @@ namespace SolneRo
                 WebClient objWebClient = new WebClient();
                 Stream responseStream = objWebClient.OpenRead(ServerUrl + path);
                 StreamReader streamReader = new StreamReader(responseStream, Encoding.UTF8);
-                string result = streamReader.ReadToEnd().ToString();
+                string result = streamReader.ReadToEnd();
                 streamReader.Close();
                 responseStream.Close();
                 return result;
